@@ -18,6 +18,7 @@ namespace WebScraper
 		private const string DBMSConnection = "Provider=Microsoft.Jet.OLEDB.4.0;Password=\"\";User ID=Admin;Data Source=CorporateData.mdb;Mode=Share Deny None;Extended Properties=\"\";Jet OLEDB:System database=\"\";Jet OLEDB:Registry Path=\"\";Jet OLEDB:Database Password=\"\";Jet OLEDB:Engine Type=5;Jet OLEDB:Database Locking Mode=0;Jet OLEDB:Global Partial Bulk Ops=2;Jet OLEDB:Global Bulk Transactions=1;Jet OLEDB:New Database Password=\"\";Jet OLEDB:Create System Database=False;Jet OLEDB:Encrypt Database=False;Jet OLEDB:Don't Copy Locale on Compact=False;Jet OLEDB:Compact Without Replica Repair=False;Jet OLEDB:SFP=False";
 		private const string TickerSymbolFile = "tickers.txt";
 		private const string ProgramSupportEmail = "support@scraper.example";
+		private static readonly string FinancialDataSite = System.Configuration.ConfigurationSettings.AppSettings["FinancialDataSite"];
 
 		public enum ScrapeDataType 
 		{
@@ -154,7 +155,7 @@ namespace WebScraper
 					m_runDisplayMessage = "STARTING";
 					TotalRecoveryDisplay.Text = "0";
 					forceFieldUpdate(TotalRecoveryDisplay);
-					m_startScrapeTime = System.DateTime.Now;
+					m_startScrapeTime = m_startItemScrapeTime = System.DateTime.Now;
 					SuccessPercentage.Text = "0";
 					forceFieldUpdate(SuccessPercentage);
 					m_numFailures=0;
@@ -314,25 +315,25 @@ namespace WebScraper
 		private string balanceSheetURL(string sym)
 		{
 			string prefix = sym.Substring(0,1);
-			return "http://biz.yahoo.com/fin/l/" + prefix +"/"+sym+"_qb.html";
+			return FinancialDataSite + "/fin/l/" + prefix +"/"+sym+"_qb.html";
 		}
 
 		private string cashFlowURL(string sym)
 		{
 			string prefix = sym.Substring(0,1);
-			return "http://biz.yahoo.com/fin/l/" + prefix +"/"+sym+"_qc.html";
+			return FinancialDataSite + "/fin/l/" + prefix +"/"+sym+"_qc.html";
 		}
 
 		private string incomeStatementURL(string sym)
 		{
 			string prefix = sym.Substring(0,1);
-			return "http://biz.yahoo.com/fin/l/" + prefix +"/"+sym+".html";
+			return FinancialDataSite + "/fin/l/" + prefix +"/"+sym+".html";
 		}
 
 		private string equityStatementURL(string sym)
 		{
 			string prefix = sym.Substring(0,1);
-			return "http://biz.yahoo.com/p/" + prefix +"/"+sym+".html";
+			return FinancialDataSite + "/p/" + prefix +"/"+sym+".html";
 		}
 		
 		private string explorerRead(string web_page_address, InternetExplorer ie)
@@ -1305,7 +1306,7 @@ namespace WebScraper
 		#region Utility functions
 		private ArrayList loadTickerSymbols(string theFile)
 		{
-			FileStream tickerFile = File.Open("Tickers.txt",FileMode.Open,FileAccess.Read);
+			FileStream tickerFile = File.Open(theFile,FileMode.Open,FileAccess.Read);
 			ArrayList syms = new ArrayList();
 			StreamReader sr = new StreamReader(tickerFile);
 			string aLine;

@@ -93,27 +93,27 @@ namespace WebScraper
             string scaling = " ";
             if (value >= kTrillionsScaler)
             {
-                major = m_value / kTrillionsScaler;
+                major = (double)m_value / kTrillionsScaler;
                 scaling = "T";
             }
             else if (value >= kBillionsScaler)
             {
-                major = m_value / kBillionsScaler;
+                major = (double)m_value / kBillionsScaler;
                 scaling = "B";
             }
             else if (value >= kMillionsScaler)
             {
-                major = m_value / kMillionsScaler;
+                major = (double)m_value / kMillionsScaler;
                 scaling = "M";
             }
             else if (value >= kThousandsScaler)
             {
-                major = m_value / kThousandsScaler;
+                major = (double)m_value / kThousandsScaler;
                 scaling = "K";
             }
             double minor = major - Math.Truncate(major);
             major = Math.Truncate(major);
-            minor = Math.Floor(Math.Abs(minor) * 100.0);
+            minor = Math.Floor(Math.Round(Math.Abs(minor) * 100.0, 6));
             
             // Ignore fractional components of the value.
             if(minor == 0.0)

@@ -4,18 +4,18 @@ namespace WebScraper
 {
 	public class ItemParseDirective
 	{
-		public FinancialStatements m_recordType;
+		public WebScraper.FinancialStatements m_recordType;
 		public int m_recordID;
 		public string m_key;
 		public string m_pattern;
-		public ScrapeDataType m_dataType;
+		public WebScraper.ScrapeDataType m_dataType;
 		public int m_numColumns;
 
 		//======================================
-		public ItemParseDirective(FinancialStatements rt, 
+		public ItemParseDirective(WebScraper.FinancialStatements rt, 
 									string k, 
 									string p, 
-									ScrapeDataType dt, 
+									WebScraper.ScrapeDataType dt, 
 									int nc)
 		{
 			m_recordType = rt;
