@@ -62,11 +62,14 @@ namespace WebScraper.Tests
 		[Fact]
 		public void RunCarriesTheFourStatementsIntoTheDatabase()
 		{
+			string sheet = "site/fin/l/Z/ZETA_qb.html";
+			File.WriteAllText(sheet, File.ReadAllText(sheet).Replace("$4,808</td><td>$47,812", "$1,234.5</td><td>- "));
 			run(new WebScraper(), AllStatements, null);
 			Assert.Equal(8L, query("SELECT COUNT(*) FROM QuarterlyBalance"));
 			Assert.Equal(date(2004, 3, 31) + " " + date(2003, 12, 31) + " " + date(2003, 9, 30) + " " + date(2003, 6, 30), column("QuarterlyBalance", "POSTDATE", "ZETA"));
 			Assert.Equal("0.0 1306.0 -50065.0 55427.0", column("QuarterlyBalance", "I", "ACME"));
 			Assert.Equal("0.0 0.0 -39143.0 54648.0", column("QuarterlyBalance", "OSE", "ACME"));
+			Assert.Equal("1234.5 0.0 41841.0 -55623.0", column("QuarterlyBalance", "I", "ZETA"));
 			Assert.Equal(8L, query("SELECT COUNT(*) FROM QuarterlyCashFlow"));
 			Assert.Equal("17190.0 0.0 -5069.0 28620.0", column("QuarterlyCashFlow", "DEPR", "ACME"));
 			Assert.Equal(8L, query("SELECT COUNT(*) FROM QuarterlyIncome"));
@@ -83,16 +86,20 @@ namespace WebScraper.Tests
 			DateTime split = DateTime.Today.AddMonths(-1);
 			string page = "site/p/A/ACME.html";
 			File.WriteAllText(page, File.ReadAllText(page).Replace("Feb 18, 2005", split.ToString("MMM d, yyyy", CultureInfo.InvariantCulture)));
-			File.WriteAllText("tickers.txt", "ACME\n");
+			string other = "site/p/Z/ZETA.html";
+			File.WriteAllText(other, File.ReadAllText(other).Replace("NONE", "2:1 on Feb 18, 2005"));
 			run(new WebScraper(), new string[] {"GetEquityInfo"}, null);
 			int days = (split - DateTime.Now.AddMonths(-3)).Days;
-			Assert.Equal("525000000.0 -1.0;525000000.0 " + days + ".0;1050000000.0 -1.0", query("SELECT GROUP_CONCAT(SHARESOUT||' '||CHGDATE, ';') FROM (SELECT * FROM QuarterlyEquity ORDER BY rowid LIMIT 3)"));
+			Assert.Equal("525000000.0 -1.0;525000000.0 " + days + ".0;1050000000.0 -1.0", query("SELECT GROUP_CONCAT(SHARESOUT||' '||CHGDATE, ';') FROM (SELECT * FROM QuarterlyEquity WHERE SYMBOL='ACME' ORDER BY rowid LIMIT 3)"));
+			Assert.Equal("48200000.0 -1.0", query("SELECT GROUP_CONCAT(DISTINCT SHARESOUT||' '||CHGDATE) FROM QuarterlyEquity WHERE SYMBOL='ZETA'"));
 		}
 
 		[Fact]
 		public void MissingPagesFailAndRowsAlreadyReadAreSkipped()
 		{
-			File.WriteAllText("tickers.txt", "NOPE\nACME\n");
+			File.WriteAllText("tickers.txt", "NOPE\nACME\nZETA\n");
+			string sheet = "site/fin/l/Z/ZETA_qb.html";
+			File.WriteAllText(sheet, File.ReadAllText(sheet).Replace(", 200", " 200"));
 			ArrayList seen = new ArrayList();
 			run(new WebScraper(), new string[] {"GetBalanceSheet"}, delegate(object sender, EventArgs e)
 			{
@@ -102,6 +109,7 @@ namespace WebScraper.Tests
 			Assert.True(seen.Contains("NOPE LightPink"));
 			Assert.True(seen.Contains("ACME LightGreen"));
 			Assert.Equal(4L, query("SELECT COUNT(*) FROM QuarterlyBalance WHERE SYMBOL='ACME'"));
+			Assert.Equal(0L, query("SELECT COUNT(*) FROM QuarterlyBalance WHERE SYMBOL='ZETA'"));
 			run(new WebScraper(), new string[] {"GetBalanceSheet"}, null);
 			Assert.Equal(4L, query("SELECT COUNT(*) FROM QuarterlyBalance"));
 			Assert.Empty(m_dialogs);
@@ -232,6 +240,18 @@ namespace WebScraper.Tests
 			Assert.Equal("1T", new FinancialValue("1t").ToString(null, null));
 			Assert.Equal("999.99K", new FinancialValue(999990f).ToString(null, null));
 			Assert.Equal("999", new FinancialValue(999f).ToString(null, null));
+			Assert.Equal("2.25B", new FinancialValue("2.25B").ToString(null, null));
+			Assert.Equal("1.04B", new FinancialValue("1.04B").ToString(null, null));
+			CultureInfo culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+			System.Threading.Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+			try
+			{
+				Assert.Equal(1050000f, new FinancialValue("1.05M").Value);
+			}
+			finally
+			{
+				System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+			}
 		}
 
 		// Shows the form as Main does; on the first idle turn checks the boxes and

@@ -560,7 +560,8 @@ namespace WebScraper
 						case ScrapeDataType.Dates:
 							datastore[directives[i].m_key] = 
 								parseDateData(responseVals[0].Trim(),directives[i].m_numColumns);
-							columnsRead = ((DateTime[])datastore[directives[i].m_key]).Length;
+							if (datastore[directives[i].m_key] != null)
+								columnsRead = ((DateTime[])datastore[directives[i].m_key]).Length;
 							break;
 						case ScrapeDataType.Dollars:
 							datastore[directives[i].m_key] = 
@@ -650,11 +651,14 @@ namespace WebScraper
 				int offset2 = 0;
 				responseVals = grabData(lastSplit,"factor\\s(?<fct>.+)\\son\\s(?<dat>.+)",
 					new string[] {"fct","dat"},ref offset2);
-				string splitVal = responseVals[0].Trim();
-				string splitDt = responseVals[1].Trim();
-				FinancialValue sv = new FinancialValue(splitVal);
-				splitvalue = sv.Value;
-				splitDate = System.DateTime.Parse(splitDt);
+				if (responseVals!=null)
+				{
+					string splitVal = responseVals[0].Trim();
+					string splitDt = responseVals[1].Trim();
+					FinancialValue sv = new FinancialValue(splitVal);
+					splitvalue = sv.Value;
+					splitDate = System.DateTime.Parse(splitDt);
+				}
 			}
 
 			System.DateTime fromDate = System.DateTime.Now.AddMonths(-6);
@@ -765,7 +769,7 @@ namespace WebScraper
 					}
 					if (datastring[datosPos] == '.')
 					{
-						datosPos++;
+						rawNum += datastring[datosPos++];
 						continue;
 					}
 					if (datastring[datosPos]>='0' && datastring[datosPos]<='9')
@@ -779,11 +783,19 @@ namespace WebScraper
 						{
 							datosPos++;
 							reading = false;
+							continue;
 						}
 					}
+					// any other character ends the number, or is skipped before it
+					if (rawNum.Length > 0)
+						reading = false;
+					else
+						datosPos++;
 				}
-				// if we got here we should have one clean number to assign
-				itemsCollected[i] = double.Parse(rawNum)*((isNegative)?-1:1);
+				// if we got here we should have one clean number to assign; none leaves 0
+				if (rawNum.Length > 0)
+					itemsCollected[i] = double.Parse(rawNum,
+						System.Globalization.CultureInfo.InvariantCulture)*((isNegative)?-1:1);
 				rawNum = "";
 			}
 			return itemsCollected;

@@ -64,7 +64,7 @@ namespace WebScraper
             float valueFloat = 0.0f;
             try
             {
-                valueFloat = float.Parse(valueString);
+                valueFloat = float.Parse(valueString, System.Globalization.CultureInfo.InvariantCulture);
             }
             catch(Exception)
             {
@@ -91,24 +91,26 @@ namespace WebScraper
             float value = Math.Abs(m_value);
             double major = Math.Floor(m_value);
             string scaling = " ";
+            // A float is exact to six significant digits: scale those, not its binary error.
+            double exact = double.Parse(m_value.ToString("G6"));
             if (value >= kTrillionsScaler)
             {
-                major = (double)m_value / kTrillionsScaler;
+                major = exact / kTrillionsScaler;
                 scaling = "T";
             }
             else if (value >= kBillionsScaler)
             {
-                major = (double)m_value / kBillionsScaler;
+                major = exact / kBillionsScaler;
                 scaling = "B";
             }
             else if (value >= kMillionsScaler)
             {
-                major = (double)m_value / kMillionsScaler;
+                major = exact / kMillionsScaler;
                 scaling = "M";
             }
             else if (value >= kThousandsScaler)
             {
-                major = (double)m_value / kThousandsScaler;
+                major = exact / kThousandsScaler;
                 scaling = "K";
             }
             double minor = major - Math.Truncate(major);
