@@ -306,7 +306,7 @@ namespace WebScraper
 			TimeSpan tes = tnow-m_startScrapeTime;
 			ElapsedTimeDisplay.Text = timespanString(tes);
 			forceFieldUpdate(ElapsedTimeDisplay);
-			TimeSpan trs = new TimeSpan(ts.Ticks*((int)m_symbols.Count-currentIndex));
+			TimeSpan trs = new TimeSpan(ts.Ticks*(m_symbols.Count-currentIndex));
 			RemainingTimeDisplay.Text = timespanString(trs);
 			forceFieldUpdate(RemainingTimeDisplay);
 			m_startItemScrapeTime = tnow;		
@@ -541,8 +541,7 @@ namespace WebScraper
 			ItemParseDirective[] directives, out int columnsRead)
 		{
 			// raw body arrives with off \n start chars - correct them
-			string bodyin = theBodyIn;
-			bodyin = bodyin.Replace("\r","\r\n");
+			string bodyin = theBodyIn.Replace("\r","\r\n");
 			int offset =0;  // parser search index
 			string[] responseVals;
 			string[] vars = new string[1];
@@ -580,8 +579,7 @@ namespace WebScraper
 		private bool processEquityRecord(string sym, string theBodyIn)
 		{
 			// raw body arrives with off \n start chars - correct them
-			string bodyin = theBodyIn;
-			bodyin = bodyin.Replace("\r","\r\n");
+			string bodyin = theBodyIn.Replace("\r","\r\n");
 			int offset =0;  // parser search index
 			string[] responseVals;
 			responseVals = grabData(bodyin,"\\s*Employees.+:(?<emp>.+)",
@@ -634,16 +632,11 @@ namespace WebScraper
 			else
 				shareShort = "0";
 
-			FinancialValue eg = new FinancialValue(employees);
-			float empCount = eg.Value;
-			FinancialValue io = new FinancialValue(instOwn);
-			float instutionalOwn = io.Value/100;
-			FinancialValue ss = new FinancialValue(shareout);
-			float sharesOut = ss.Value;
-			FinancialValue ft = new FinancialValue(shareFloat);
-			float theFloat = (float)ft.Value;
-			FinancialValue sh = new FinancialValue(shareShort);
-			float shorts = (float)sh.Value;
+			float empCount = new FinancialValue(employees).Value;
+			float instutionalOwn = new FinancialValue(instOwn).Value/100;
+			float sharesOut = new FinancialValue(shareout).Value;
+			float theFloat = new FinancialValue(shareFloat).Value;
+			float shorts = new FinancialValue(shareShort).Value;
 			System.DateTime splitDate = new DateTime(1970,1,1);
 			float splitvalue =1;
 			if (lastSplit.ToUpper()!="NONE")
@@ -655,8 +648,7 @@ namespace WebScraper
 				{
 					string splitVal = responseVals[0].Trim();
 					string splitDt = responseVals[1].Trim();
-					FinancialValue sv = new FinancialValue(splitVal);
-					splitvalue = sv.Value;
+					splitvalue = new FinancialValue(splitVal).Value;
 					splitDate = System.DateTime.Parse(splitDt);
 				}
 			}
