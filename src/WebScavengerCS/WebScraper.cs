@@ -162,7 +162,7 @@ namespace WebScraper
 					m_scraperRecordIndex = 0;
 					switch (m_scraperStatementIndex)
 					{
-						case 0: 
+						case (int)FinancialStatements.BalanceSheet:
 							if (GetBalanceSheet.Checked)
 							{							
 								m_scraperActiveStatement = FinancialStatements.BalanceSheet;
@@ -172,7 +172,7 @@ namespace WebScraper
 							else
 								m_scraperStatementIndex++;
 							break;
-						case 1: 
+						case (int)FinancialStatements.CashFlows:
 							if (GetCashFlow.Checked)							
 							{
 								m_scraperActiveStatement = FinancialStatements.CashFlows;				
@@ -182,7 +182,7 @@ namespace WebScraper
 							else
 								m_scraperStatementIndex++;
 							break;
-						case 2: 
+						case (int)FinancialStatements.Income:
 							if (GetIncomeStatement.Checked)
 							{
 								m_scraperActiveStatement = FinancialStatements.Income;				
@@ -192,7 +192,7 @@ namespace WebScraper
 							else
 								m_scraperStatementIndex++;
 							break;
-						case 3: 
+						case (int)FinancialStatements.Equity:
 							if (GetEquityInfo.Checked)						
 							{
 								m_scraperActiveStatement = FinancialStatements.Equity;				
@@ -285,7 +285,7 @@ namespace WebScraper
 			CurrentTickerDisplay.Invalidate(true);
 			CurrentTickerDisplay.Update();
 			float prog = (float)currentIndex/m_symbols.Count;
-			progressBar1.Value = (int)(prog*1000);
+			progressBar1.Value = (int)(prog*progressBar1.Maximum);
 			forceFieldUpdate(progressBar1);
 			CurrentRecordDisplay.Text = currentIndex.ToString();
 			forceFieldUpdate(CurrentRecordDisplay);
