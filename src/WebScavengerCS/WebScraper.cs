@@ -235,23 +235,23 @@ namespace WebScraper
 
 		private bool processRecord(InternetExplorer ie, FinancialStatements srt, string sym)
 		{
-			string web_text = "";
+			string web_page_address = "";
 			switch (srt)
 			{
 				case FinancialStatements.BalanceSheet:
-					web_text = balanceSheetURL(sym);
+					web_page_address = balanceSheetURL(sym);
 					break;
 				case FinancialStatements.Income:
-					web_text = incomeStatementURL(sym);
+					web_page_address = incomeStatementURL(sym);
 					break;
 				case FinancialStatements.CashFlows:				
-					web_text = cashFlowURL(sym);
+					web_page_address = cashFlowURL(sym);
 					break;
 				case FinancialStatements.Equity:
-					web_text = equityStatementURL(sym);
+					web_page_address = equityStatementURL(sym);
 					break;
 			}
-			string bodyText = explorerRead(web_text,ie);
+			string bodyText = explorerRead(web_page_address,ie);
 			bool succeeded = false;
 			if (bodyText!=null && bodyText.Length>1500)
 			{
